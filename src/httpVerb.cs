@@ -1,0 +1,10 @@
+namespace PelreTo
+{
+    public enum httpVerb
+    {
+        GET,
+        POST,
+        PUT,
+        DELETE
+    }
+}
