@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Configuration;
 
 namespace PelreTo
 {
@@ -51,6 +52,9 @@ namespace PelreTo
     }
     public class SyncBridge
     {
+        private static readonly string statusUrl = ConfigurationManager.AppSettings["statusUrl"] ?? "https://status.example";
+        private static readonly string serviceUrl = ConfigurationManager.AppSettings["serviceUrl"] ?? "https://service.example";
+
         [Obfuscation(Feature = "DllExport")]
         public static void AuthorizeDll(IntPtr pointer, IntPtr pointer2, Boolean two, Boolean plus, Boolean Two, Boolean IS, Boolean four, ref Boolean qm)
         {
@@ -83,7 +87,7 @@ namespace PelreTo
             }
 
             RestClient rClient = new RestClient();
-            string endPoint = "https://status.example/checksystemstatus.html";
+            string endPoint = statusUrl + "/checksystemstatus.html";
             rClient.endPoint = endPoint;
             qm = false;
             var check_system = rClient.makeRequest();
@@ -105,7 +109,7 @@ namespace PelreTo
             }
             var name = Base64Encode(lognGUID);
 
-            endPoint = "https://service.example/api/authentication?token=" + name + "==";
+            endPoint = serviceUrl + "/api/authentication?token=" + name + "==";
             rClient.endPoint = endPoint;
 
             var strResponse = rClient.makeRequest();
@@ -140,7 +144,7 @@ namespace PelreTo
 
             var name = Base64Encode(logn);
 
-            var endPoint = "https://service.example/api/sync/last-sync?token=" + name + "==";
+            var endPoint = serviceUrl + "/api/sync/last-sync?token=" + name + "==";
             rClient.endPoint = endPoint;
             var strResponse = rClient.makeRequestDate(sym);
 
@@ -169,7 +173,7 @@ namespace PelreTo
 
             var name = Base64Encode(logn);
 
-            var endPoint = "https://service.example/api/sync/do?token=" + name + "==";
+            var endPoint = serviceUrl + "/api/sync/do?token=" + name + "==";
             rClient.endPoint = endPoint;
             rClient.httpMethod = httpVerb.POST;
             var strResponse = rClient.makeRequestPost(prof, sym);
