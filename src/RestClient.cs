@@ -50,6 +50,7 @@ namespace PelreTo
 
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 strResponseValue = reader.ReadLine();
+                response.Close();
             }
             catch (Exception ex)
             {
@@ -102,6 +103,7 @@ namespace PelreTo
 
                 StreamReader reader = new StreamReader(response.GetResponseStream());
                 strResponseValue = reader.ReadLine();
+                response.Close();
             }
             catch (Exception ex)
             {
