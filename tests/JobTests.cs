@@ -76,15 +76,15 @@ namespace Tests
         private static string Authorize(string login, bool two, bool plus, bool Two, bool IS, bool four)
         {
             bool qm = true;
-            return Call((s, response) => SyncBridge.AuthorizeDll(s[0], response, two, plus, Two, IS, four, ref qm), login);
+            var answer = Call((s, response) => SyncBridge.AuthorizeDll(s[0], response, two, plus, Two, IS, four, ref qm), login);
+            Assert.False(qm);
+            return answer;
         }
 
         [Fact]
         public void AuthorizeIsRefusedByTheLicenceCheck()
         {
-            bool qm = true;
-            Assert.Equal("401", Call((s, response) => SyncBridge.AuthorizeDll(s[0], response, false, false, false, false, false, ref qm), "authorize-login"));
-            Assert.False(qm);
+            Assert.Equal("401", Authorize("authorize-login", false, false, false, false, false));
         }
 
         [Fact]
