@@ -34,6 +34,7 @@ namespace ServiceStub
                     body = reader.ReadToEnd();
                 var form = HttpUtility.ParseQueryString(body);
                 var symbol = form["symbol"];
+                var key = token + "\n" + symbol;
 
                 switch (request.HttpMethod + " " + request.Url.AbsolutePath)
                 {
@@ -51,7 +52,7 @@ namespace ServiceStub
                             Answer(context.Response, 400, "");
                             break;
                         }
-                        lastSyncs[token + "\n" + symbol] = DateTime.Now;
+                        lastSyncs[key] = DateTime.Now;
                         Console.WriteLine("sync: token " + token + ", symbol " + symbol + ", profit " + form["profit"]);
                         Answer(context.Response, 200, "{\"resultCode\":\"1\"}");
                         break;
@@ -62,7 +63,7 @@ namespace ServiceStub
                             break;
                         }
                         DateTime lastSync;
-                        var date = lastSyncs.TryGetValue(token + "\n" + symbol, out lastSync) ? lastSync.ToString("yyyy.MM.dd HH:mm:ss", CultureInfo.InvariantCulture) : "";
+                        var date = lastSyncs.TryGetValue(key, out lastSync) ? lastSync.ToString("yyyy.MM.dd HH:mm:ss", CultureInfo.InvariantCulture) : "";
                         Answer(context.Response, 200, "{\"lastSync\":\"" + date + "\"}");
                         break;
                     default:
