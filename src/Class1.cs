@@ -201,12 +201,16 @@ namespace PelreTo
                 if (index == -1)
                     return "Unknown error";
                 var tempStr = str.Substring(index + 1);
+                if (tempStr.IndexOf(")", StringComparison.CurrentCulture) == -1)
+                    return "Unknown error";
                 tempStr = tempStr.Substring(0, tempStr.IndexOf(")", StringComparison.CurrentCulture));
                 return tempStr;
             }
             else
             {
                 var tempStr = str.Substring(index + 13);
+                if (tempStr.IndexOf("\"", StringComparison.CurrentCulture) == -1)
+                    return "Unknown error";
                 tempStr = tempStr.Substring(0, tempStr.IndexOf("\"", StringComparison.CurrentCulture));
                 return tempStr;
             }
@@ -221,12 +225,16 @@ namespace PelreTo
                 if (index == -1)
                     return "Unknown error";
                 var tempStr = str.Substring(index + 1);
+                if (tempStr.IndexOf(")", StringComparison.CurrentCulture) == -1)
+                    return "Unknown error";
                 tempStr = tempStr.Substring(0, tempStr.IndexOf(")", StringComparison.CurrentCulture));
                 return tempStr;
             }
             else
             {
                 var tempStr = str.Substring(index + 11);
+                if (tempStr.IndexOf("\"", StringComparison.CurrentCulture) == -1)
+                    return "Unknown error";
                 tempStr = tempStr.Substring(0, tempStr.IndexOf("\"", StringComparison.CurrentCulture));
                 return tempStr;
             }

@@ -28,8 +28,8 @@ namespace PelreTo
                 request.Accept = "application / json; q = 1.0, */*; q=0.1";
 
                 
-                var body = "profit=" + profit;
-                    body += "&symbol=" + symbol;
+                var body = "profit=" + WebUtility.UrlEncode(profit);
+                    body += "&symbol=" + WebUtility.UrlEncode(symbol);
 
                 // Create a byte array of the data we want to send
                 byte[] byteData = Encoding.ASCII.GetBytes(body);
@@ -49,7 +49,7 @@ namespace PelreTo
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 StreamReader reader = new StreamReader(response.GetResponseStream());
-                strResponseValue = reader.ReadLine();
+                strResponseValue = reader.ReadLine() ?? String.Empty;
                 response.Close();
             }
             catch (Exception ex)
@@ -82,7 +82,7 @@ namespace PelreTo
                 request.Accept = "application / json; q = 1.0, */*; q=0.1";
 
 
-                var body = "symbol=" + symbol;
+                var body = "symbol=" + WebUtility.UrlEncode(symbol);
 
                 // Create a byte array of the data we want to send
                 byte[] byteData = Encoding.ASCII.GetBytes(body);
@@ -102,7 +102,7 @@ namespace PelreTo
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
                 StreamReader reader = new StreamReader(response.GetResponseStream());
-                strResponseValue = reader.ReadLine();
+                strResponseValue = reader.ReadLine() ?? String.Empty;
                 response.Close();
             }
             catch (Exception ex)

@@ -124,6 +124,7 @@ namespace Tests
         public void SynchronizeAnswers1OrTheRefusalOfABadProfit()
         {
             Assert.Equal("1", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "12.5", "EURUSD"));
+            Assert.Equal("1", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "-7.5", "USDJPY"));
             Assert.Equal("400", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "abc", "EURUSD"));
         }
 
@@ -135,6 +136,7 @@ namespace Tests
             Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "date-login", "-3.25", "GBPUSD");
             var date = Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), "date-login", "GBPUSD");
             Assert.InRange(DateTime.ParseExact(date, "yyyy.MM.dd HH:mm:ss", CultureInfo.InvariantCulture), before, DateTime.Now);
+            Assert.Equal("", Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), "date-login", "USDCHF"));
         }
     }
 }
