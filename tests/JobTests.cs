@@ -81,6 +81,16 @@ namespace Tests
             return answer;
         }
 
+        private static string Synchronize(string login, string profit, string symbol)
+        {
+            return Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), login, profit, symbol);
+        }
+
+        private static string DateOfLastSynchronize(string login, string symbol)
+        {
+            return Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), login, symbol);
+        }
+
         [Fact]
         public void AuthorizeIsRefusedByTheLicenceCheck()
         {
@@ -123,20 +133,20 @@ namespace Tests
         [Fact]
         public void SynchronizeAnswers1OrTheRefusalOfABadProfit()
         {
-            Assert.Equal("1", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "12.5", "EURUSD"));
-            Assert.Equal("1", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "-7.5", "USDJPY"));
-            Assert.Equal("400", Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "sync-login", "abc", "EURUSD"));
+            Assert.Equal("1", Synchronize("sync-login", "12.5", "EURUSD"));
+            Assert.Equal("1", Synchronize("sync-login", "-7.5", "USDJPY"));
+            Assert.Equal("400", Synchronize("sync-login", "abc", "EURUSD"));
         }
 
         [Fact]
         public void DateOfLastSynchronizeAnswersTheDateOfTheLastSync()
         {
-            Assert.Equal("", Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), "date-login", "GBPUSD"));
+            Assert.Equal("", DateOfLastSynchronize("date-login", "GBPUSD"));
             var before = DateTime.Now.AddSeconds(-1);
-            Call((s, response) => SyncBridge.SynchronizeDll(s[0], s[1], s[2], response), "date-login", "-3.25", "GBPUSD");
-            var date = Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), "date-login", "GBPUSD");
+            Synchronize("date-login", "-3.25", "GBPUSD");
+            var date = DateOfLastSynchronize("date-login", "GBPUSD");
             Assert.InRange(DateTime.ParseExact(date, "yyyy.MM.dd HH:mm:ss", CultureInfo.InvariantCulture), before, DateTime.Now);
-            Assert.Equal("", Call((s, response) => SyncBridge.DateOfLastSynchronizeDll(s[0], s[1], response), "date-login", "USDCHF"));
+            Assert.Equal("", DateOfLastSynchronize("date-login", "USDCHF"));
         }
     }
 }
