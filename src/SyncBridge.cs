@@ -63,7 +63,7 @@ namespace PelreTo
             var eResponse = new MqlString(pointer2);
 
 
-            var lognGUID = login.Get();
+            var logn = login.Get();
 
             if (two)
             {
@@ -107,9 +107,9 @@ namespace PelreTo
                 eResponse.Set("1");
                 return;
             }
-            var name = Base64Encode(lognGUID);
+            var token = Base64Encode(logn);
 
-            endPoint = serviceUrl + "/api/authentication?token=" + name + "==";
+            endPoint = serviceUrl + "/api/authentication?token=" + token + "==";
             rClient.endPoint = endPoint;
 
             var strResponse = rClient.makeRequest();
@@ -142,9 +142,9 @@ namespace PelreTo
 
             RestClient rClient = new RestClient();
 
-            var name = Base64Encode(logn);
+            var token = Base64Encode(logn);
 
-            var endPoint = serviceUrl + "/api/sync/last-sync?token=" + name + "==";
+            var endPoint = serviceUrl + "/api/sync/last-sync?token=" + token + "==";
             rClient.endPoint = endPoint;
             var strResponse = rClient.makeRequestDate(sym);
 
@@ -171,9 +171,9 @@ namespace PelreTo
 
             RestClient rClient = new RestClient();
 
-            var name = Base64Encode(logn);
+            var token = Base64Encode(logn);
 
-            var endPoint = serviceUrl + "/api/sync/do?token=" + name + "==";
+            var endPoint = serviceUrl + "/api/sync/do?token=" + token + "==";
             rClient.endPoint = endPoint;
             rClient.httpMethod = httpVerb.POST;
             var strResponse = rClient.makeRequestPost(prof, sym);
