@@ -87,8 +87,7 @@ namespace PelreTo
             }
 
             RestClient rClient = new RestClient();
-            string endPoint = statusUrl + "/checksystemstatus.html";
-            rClient.endPoint = endPoint;
+            rClient.endPoint = statusUrl + "/checksystemstatus.html";
             qm = false;
             var check_system = rClient.makeRequest();
 
@@ -109,8 +108,7 @@ namespace PelreTo
             }
             var token = Base64Encode(logn);
 
-            endPoint = serviceUrl + "/api/authentication?token=" + token + "==";
-            rClient.endPoint = endPoint;
+            rClient.endPoint = serviceUrl + "/api/authentication?token=" + token + "==";
 
             var strResponse = rClient.makeRequest();
             if (strResponse.Length > 500)
@@ -144,8 +142,7 @@ namespace PelreTo
 
             var token = Base64Encode(logn);
 
-            var endPoint = serviceUrl + "/api/sync/last-sync?token=" + token + "==";
-            rClient.endPoint = endPoint;
+            rClient.endPoint = serviceUrl + "/api/sync/last-sync?token=" + token + "==";
             var strResponse = rClient.makeRequestDate(sym);
 
             if (strResponse.Length > 500)
@@ -173,8 +170,7 @@ namespace PelreTo
 
             var token = Base64Encode(logn);
 
-            var endPoint = serviceUrl + "/api/sync/do?token=" + token + "==";
-            rClient.endPoint = endPoint;
+            rClient.endPoint = serviceUrl + "/api/sync/do?token=" + token + "==";
             rClient.httpMethod = httpVerb.POST;
             var strResponse = rClient.makeRequestPost(prof, sym);
             if (strResponse.Length > 500)
