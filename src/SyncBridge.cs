@@ -197,17 +197,19 @@ namespace PelreTo
                 if (index == -1)
                     return "Unknown error";
                 var tempStr = str.Substring(index + 1);
-                if (tempStr.IndexOf(")", StringComparison.CurrentCulture) == -1)
+                var end = tempStr.IndexOf(")", StringComparison.CurrentCulture);
+                if (end == -1)
                     return "Unknown error";
-                tempStr = tempStr.Substring(0, tempStr.IndexOf(")", StringComparison.CurrentCulture));
+                tempStr = tempStr.Substring(0, end);
                 return tempStr;
             }
             else
             {
                 var tempStr = str.Substring(index + 13);
-                if (tempStr.IndexOf("\"", StringComparison.CurrentCulture) == -1)
+                var end = tempStr.IndexOf("\"", StringComparison.CurrentCulture);
+                if (end == -1)
                     return "Unknown error";
-                tempStr = tempStr.Substring(0, tempStr.IndexOf("\"", StringComparison.CurrentCulture));
+                tempStr = tempStr.Substring(0, end);
                 return tempStr;
             }
         }
@@ -221,17 +223,19 @@ namespace PelreTo
                 if (index == -1)
                     return "Unknown error";
                 var tempStr = str.Substring(index + 1);
-                if (tempStr.IndexOf(")", StringComparison.CurrentCulture) == -1)
+                var end = tempStr.IndexOf(")", StringComparison.CurrentCulture);
+                if (end == -1)
                     return "Unknown error";
-                tempStr = tempStr.Substring(0, tempStr.IndexOf(")", StringComparison.CurrentCulture));
+                tempStr = tempStr.Substring(0, end);
                 return tempStr;
             }
             else
             {
                 var tempStr = str.Substring(index + 11);
-                if (tempStr.IndexOf("\"", StringComparison.CurrentCulture) == -1)
+                var end = tempStr.IndexOf("\"", StringComparison.CurrentCulture);
+                if (end == -1)
                     return "Unknown error";
-                tempStr = tempStr.Substring(0, tempStr.IndexOf("\"", StringComparison.CurrentCulture));
+                tempStr = tempStr.Substring(0, end);
                 return tempStr;
             }
         }
